@@ -235,7 +235,7 @@ class Program
             {
                 try
                 {
-                    var baseUrl = "https://kiosk.vendor.example/api";
+                    var baseUrl = ApiBaseUrl;
                     // اگر در بادی storeId داده شده باشد، از همان استفاده کن؛ در غیر این صورت از StoreId فعالسازی دستگاه
                     var sid = !string.IsNullOrWhiteSpace(req.StoreId) ? req.StoreId : cfg.Activation?.StoreId;
                     var url = $"{baseUrl}/orders/display-language?displayOrderNumber={Uri.EscapeDataString(req.Number.ToString())}";
@@ -407,7 +407,7 @@ class Program
                 return Results.BadRequest(new { error = "Invalid Language." });
             }
 
-            var baseUrl = "https://kiosk.vendor.example/api";
+            var baseUrl = ApiBaseUrl;
             var url = $"{baseUrl}/voice-languages/{Uri.EscapeDataString(packId)}/download";
 
             // Per-language voice pack root
@@ -534,8 +534,8 @@ class Program
         // external office API directly (avoids CORS/geo issues).
         app.MapGet("/voice/languages", async (IBridgeLogger log) =>
         {
-            // Hard-coded default base URL for remote voice API
-            var baseUrl = "https://kiosk.vendor.example/api";
+            // Base URL for remote voice API (KIOSK_API_BASE points it elsewhere)
+            var baseUrl = ApiBaseUrl;
             var url = $"{baseUrl}/voice-languages";
 
             try
@@ -853,7 +853,7 @@ class Program
             // ---- After successful activation: get storeId from remote API by activation code ----
             try
             {
-                var baseUrl = "https://kiosk.vendor.example/api";
+                var baseUrl = ApiBaseUrl;
                 var url = $"{baseUrl}/menu/by-device/{cfg.Activation.ActivationCode}";
 
                 using var http = new HttpClient();
@@ -1344,6 +1344,11 @@ class Program
         }
     }
     
+    // The back office's API: KIOSK_API_BASE (the site root, as ActivationVerifier reads it) + "/api".
+    static string ApiBaseUrl => Environment.GetEnvironmentVariable("KIOSK_API_BASE") is { } root
+        ? root.TrimEnd('/') + "/api"
+        : "https://kiosk.vendor.example/api";
+
     static string Normalize(string? lang)
     {
         if (string.IsNullOrWhiteSpace(lang)) return "";

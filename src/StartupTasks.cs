@@ -80,10 +80,10 @@ public static class StartupTasks
         var args = BuildBrowserArgs(b);
 
         // cmd.exe /c "path args" — مسیرها با فاصله همیشه داخل ""
-        var cmd = $"cmd.exe /c \"\\\"{browserPath}\\\" {args}\"";
+        var cmd = $"cmd.exe /c \"\"{browserPath}\" {args}\"";
 
         // سازنده تسک
-        var create = $" /Create /TN \"{TaskName}\" /TR \"{cmd}\" /SC ONLOGON /RL HIGHEST /F";
+        var create = $" /Create /TN \"{TaskName}\" /TR \"{cmd.Replace("\"", "\\\"")}\" /SC ONLOGON /RL HIGHEST /F";
 
         try
         {

@@ -38,7 +38,16 @@ namespace Kiosk.Bridge
     /// The lowercase positional names become the property names, so serialized keys keep this
     /// casing.
     /// </summary>
-    public record OrderDto(string id, string number, string createdAt, string channel, string displayNumber, string display);
+    public record OrderDto(string id, string number, string createdAt, string channel, string displayNumber, string display)
+    {
+        public string OrderNumber { get; init; } = "";
+        public string? OrderDate { get; init; }
+        public string? StoreName { get; init; }
+        public string? ServiceType { get; init; }
+        public string? TableNumber { get; init; }
+        public long TotalAmount { get; init; }
+        public OrderItemDto[]? Items { get; init; }
+    }
     /// <summary>
     /// Amount is a long, and the order can arrive as an OrderId, as a full Order, or as both.
     /// </summary>
