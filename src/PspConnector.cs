@@ -43,7 +43,7 @@ public static class PspConnector
                     return new SaleResponse { Ok = novin.Approved, RsCode = novin.RsCode, Rrn = novin.Rrn, CardMasked = novin.CardMasked, Error = novin.Error };
 
                 default:
-                    return new SaleResponse { Ok = false, Error = $"Provider '{psp.Provider}' has no PC-POS client in this bridge." };
+                    return new SaleResponse { Ok = false, Error = "This provider has no PC-POS client in the bridge." };
             }
         }
         catch (Exception ex)
