@@ -71,4 +71,23 @@ public class RuleTests
         Assert.Equal(new[] { "100", "and", "20", "and", "5" }, PersianNumberHelper.Parts(125));
         Assert.Equal(new[] { "3", "1000", "and", "19" }, PersianNumberHelper.Parts(3019));
     }
+
+    /// <summary>The raster rows (GS v 0) that PersianLine prints, one byte array per row.</summary>
+    static byte[][] RasterRows(string text)
+    {
+        var bytes = new EscPosBuilder().AlignLeft().PersianLine(text, width: 512, fontSize: 48).ToArray();
+        var at = bytes.AsSpan().IndexOf("\x1Dv0"u8) + 4;
+        int width = bytes[at] + 256 * bytes[at + 1], height = bytes[at + 2] + 256 * bytes[at + 3];
+        return Enumerable.Range(0, height).Select(y => bytes.AsSpan(at + 4 + y * width, width).ToArray()).ToArray();
+    }
+
+    [Fact]
+    public void Persian_line_keeps_digits_left_to_right_at_the_start_of_the_right_to_left_line()
+    {
+        // Left-aligned, "شماره 1234" reads right to left, so its left edge is the number's first digit.
+        var one = RasterRows("1");
+        var inked = one.Max(row => Array.FindLastIndex(row, b => b != 0));
+        Assert.True(inked > 0);
+        Assert.Equal(one.Select(r => r[..inked]), RasterRows("شماره 1234").Select(r => r[..inked]));
+    }
 }
