@@ -28,25 +28,20 @@ public sealed class SpeechSynthesizer : IDisposable
         new InstalledVoice(new VoiceInfo("Kiosk Arabic", "ar-SA")),
     }.AsReadOnly();
     InstalledVoice? _selected;
-    bool _disposed;
 
     public ReadOnlyCollection<InstalledVoice> GetInstalledVoices()
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         return _voices;
     }
 
     public void SelectVoice(string name)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         _selected = _voices.FirstOrDefault(v => v.VoiceInfo.Name == name)
                     ?? throw new ArgumentException($"No installed voice named '{name}'.", nameof(name));
     }
 
     public void Speak(string text)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
-        ArgumentNullException.ThrowIfNull(text);
         var dir = Environment.GetEnvironmentVariable("STUB_RECORD_DIR") is { Length: > 0 } d ? d : "/tmp/kiosk-stubs";
         var line = (_selected ?? _voices[0]).VoiceInfo.Name + "\t" + text.ReplaceLineEndings(" ") + "\n";
         lock (LogLock)
@@ -56,5 +51,5 @@ public sealed class SpeechSynthesizer : IDisposable
         }
     }
 
-    public void Dispose() => _disposed = true;
+    public void Dispose() { }
 }

@@ -72,7 +72,6 @@ static int run(int n, char **t) {
         return d ? record(d->path) : INVALID_DEVICE_NAME;
     }
     if (!strcasecmp(t[0], "close") && n == 2) {
-        if (!strcasecmp(t[1], "all")) { while (devs) drop(&devs); return OK; }
         Dev **d = find(t[1]);
         if (!*d) return INVALID_DEVICE_NAME;
         drop(d);
