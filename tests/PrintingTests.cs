@@ -34,12 +34,23 @@ public class PrintingTests(Service service)
         Assert.Equal(500, status);
         Assert.Contains("1801", json!["detail"]!.GetValue<string>());
 
-        var before = Directory.GetFiles("/var/spool/kiosk-printers/Customer").Length;
+        var before = Jobs("Customer");
         await UsePrinters();
         Assert.Equal("Customer", (await service.Post("/printers/test")).Json!["printer"]!.GetValue<string>());
-        for (var i = 0; i < 100 && Directory.GetFiles("/var/spool/kiosk-printers/Customer").Length == before; i++) Thread.Sleep(100);
-        var landed = Directory.GetFiles("/var/spool/kiosk-printers/Customer").OrderBy(File.GetLastWriteTimeUtc).Last();
-        Assert.StartsWith("Kiosk Bridge Test", File.ReadAllText(landed));
+        Assert.NotNull(NewJob("Customer", before, "Kiosk Bridge Test"));
+    }
+
+    static string[] Jobs(string queue) => Directory.GetFiles($"/var/spool/kiosk-printers/{queue}");
+
+    /// <summary>Waits for a job that was not in <paramref name="before"/> and starts with <paramref name="start"/>.</summary>
+    static string? NewJob(string queue, string[] before, string start)
+    {
+        for (var i = 0; i < 100; i++, Thread.Sleep(100))
+        {
+            var text = Jobs(queue).Except(before).Select(File.ReadAllText).FirstOrDefault(t => t.StartsWith(start));
+            if (text is not null) return text;
+        }
+        return null;
     }
 
     [Fact]
@@ -63,15 +74,11 @@ public class PrintingTests(Service service)
     public async Task Receipt_prints_both_copies_through_the_spooler()
     {
         await UsePrinters();
-        var before = Directory.GetFiles("/var/spool/kiosk-printers/Cashier").Length;
+        var before = new[] { Jobs("Customer"), Jobs("Cashier") };
         Assert.Equal(200, (await service.Post("/print/receipt", Order("R-1"))).Status);
 
-        for (var i = 0; i < 100 && Directory.GetFiles("/var/spool/kiosk-printers/Cashier").Length == before; i++) Thread.Sleep(100);
-        foreach (var queue in new[] { "Customer", "Cashier" })
-        {
-            var last = Directory.GetFiles($"/var/spool/kiosk-printers/{queue}").OrderBy(File.GetLastWriteTimeUtc).Last();
-            Assert.StartsWith("%!PS", File.ReadAllText(last));
-        }
+        Assert.NotNull(NewJob("Customer", before[0], "%!PS"));
+        Assert.NotNull(NewJob("Cashier", before[1], "%!PS"));
     }
 
     [Fact]
