@@ -32,9 +32,9 @@ public class ConfigStore
     public void Save()
     {
         var dir = Path.GetDirectoryName(_path);
-        // A bare file name has no directory part; CreateDirectory would then be given null.
-        if (!Directory.Exists(dir))
-            Directory.CreateDirectory(dir!);
+        // A bare file name has no directory part: it is written in the working folder.
+        if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+            Directory.CreateDirectory(dir);
 
         var json = JsonSerializer.Serialize(Config, new JsonSerializerOptions
         {

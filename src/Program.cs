@@ -65,11 +65,21 @@ class Program
         // voice call service
         builder.Services.AddSingleton<IVoiceCallService, WindowsVoiceCallService>(); 
         
+        // CONFIG PATH
+        var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        var cfgPath = Path.Combine(common, "KioskApp", "config.json");
+
+        // Config store
+        var store = new ConfigStore(cfgPath);
+
+        // Only the kiosk's own page (the origin of the configured browser URL) may call the bridge from a browser
         builder.Services.AddCors(options =>
         {
             options.AddPolicy("KioskCors", policy =>
             {
-                policy.AllowAnyOrigin()
+                policy.SetIsOriginAllowed(origin =>
+                          Uri.TryCreate(store.Config.Browser.Url, UriKind.Absolute, out var kiosk) &&
+                          string.Equals(kiosk.GetLeftPart(UriPartial.Authority), origin, StringComparison.OrdinalIgnoreCase))
                       .AllowAnyHeader()
                       .AllowAnyMethod();
             });
@@ -91,13 +101,6 @@ class Program
         app.UseCors("KioskCors");
         app.UseDefaultFiles();
         app.UseStaticFiles();
-
-        // CONFIG PATH
-        var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        var cfgPath = Path.Combine(common, "KioskApp", "config.json");
-
-        // Config store
-        var store = new ConfigStore(cfgPath);
 
 
         // Test endpoint
@@ -363,9 +366,9 @@ class Program
                         words = PersianNumberHelper.ToWords(number);
                     }
 
-                    var langKey = usedRequestedProfile
-                        ? requestedLang
-                        : defaultLang;
+                    var langKey = !string.IsNullOrWhiteSpace(profile.Language)
+                        ? Normalize(profile.Language)
+                        : (usedRequestedProfile ? requestedLang : defaultLang);
 
                     var text = ApplyPhrase(
                         template: template,
@@ -452,6 +455,11 @@ class Program
                 {
                     await resp.Content.CopyToAsync(fs);
                 }
+
+                // The archive is read whole first, so a corrupt download keeps the old pack
+                using (var zip = ZipFile.OpenRead(tempZipPath))
+                    foreach (var entry in zip.Entries)
+                        using (var s = entry.Open()) s.CopyTo(Stream.Null);
 
                 // پاک کردن فایل‌های صوتی قبلی فقط در همین وویس پک این زبان
                 foreach (var old in Directory.EnumerateFiles(langRoot, "*.mp3"))
@@ -1062,26 +1070,34 @@ class Program
             // اگر پرداخت موفق بود و آبجکت سفارش را داشتیم، رسید را چاپ کن
             if (approved && body.Order != null)
             {
-                if (!string.IsNullOrEmpty(store.Config.CashierPrinter))
+                // The sale is already approved: a printer that fails must not lose that answer
+                try
                 {
-                    var bytes = BuildReceiptBytes(body.Order, resp, false);
-                    RawPrinterHelper.SendBytesToPrinter(
-                        store.Config.CashierPrinter!,
-                        bytes,
-                        docName: $"RCP-{body.Order.OrderNumber}-K",
-                        copies: 1);
-                    cashierPrinted = true;
-                }
+                    if (!string.IsNullOrEmpty(store.Config.CashierPrinter))
+                    {
+                        var bytes = BuildReceiptBytes(body.Order, resp, false);
+                        RawPrinterHelper.SendBytesToPrinter(
+                            store.Config.CashierPrinter!,
+                            bytes,
+                            docName: $"RCP-{body.Order.OrderNumber}-K",
+                            copies: 1);
+                        cashierPrinted = true;
+                    }
 
-                if (!string.IsNullOrEmpty(store.Config.CustomerPrinter))
+                    if (!string.IsNullOrEmpty(store.Config.CustomerPrinter))
+                    {
+                        var bytes = BuildReceiptBytes(body.Order, resp, true);
+                        RawPrinterHelper.SendBytesToPrinter(
+                            store.Config.CustomerPrinter!,
+                            bytes,
+                            docName: $"RCP-{body.Order.OrderNumber}-C",
+                            copies: 1);
+                        customerPrinted = true;
+                    }
+                }
+                catch (Exception ex)
                 {
-                    var bytes = BuildReceiptBytes(body.Order, resp, true);
-                    RawPrinterHelper.SendBytesToPrinter(
-                        store.Config.CustomerPrinter!,
-                        bytes,
-                        docName: $"RCP-{body.Order.OrderNumber}-C",
-                        copies: 1);
-                    customerPrinted = true;
+                    log.Error("pay-print-error", ex, new { orderId = body.OrderId, cashierPrinted, customerPrinted });
                 }
             }
             

@@ -46,8 +46,8 @@ public class SamanKishClient
 
             // Logic for card swipe
             var cardSwipedFlag = false;
-            // The purchase itself is sent only after this flag flips, so a terminal that never
-            // reports a swipe leaves the sending thread waiting indefinitely.
+            // The purchase itself is sent only after this flag flips; the sending thread gives up
+            // once the sale has ended (result, timeout or cancellation) without a swipe.
             pcpos.CardSwiped += delegate(PosResult cardInfo) { cardSwipedFlag = true; };
 
             // Event که هر بار که پاسخ سرپُز میاید هندل می‌شود
@@ -81,7 +81,7 @@ public class SamanKishClient
                 finally
                 {
                     // هندلر را آزاد می‌کنیم
-                    if (pcpos != null)
+                    if (pcpos != null && tcs.Task.IsCompleted)
                         pcpos.PosResultReceived -= handler;
                 }
             };
@@ -98,20 +98,30 @@ public class SamanKishClient
             new Thread(() =>
                 {
                     // wait till the card is swiped
-                    while (!cardSwipedFlag) Thread.Sleep(50);
+                    while (!cardSwipedFlag)
+                    {
+                        if (tcs.Task.IsCompleted) return;
+                        Thread.Sleep(50);
+                    }
 
-                    // Runs on a plain thread after the swipe; an exception thrown here reaches
-                    // neither the surrounding catch nor the task.
-                    pcpos.PosStarterPurchase(
-                        amount: amount.ToString(CultureInfo.InvariantCulture),
-                        TraceNo: "",
-                        requestID: "",
-                        merchantRefNo: "",
-                        fixedCurrency: 0,
-                        terminalNo: p.TerminalId,
-                        merchantNo: "",
-                        loyaltyId: null
-                    );
+                    // Runs on a plain thread after the swipe; an exception thrown here fails the task.
+                    try
+                    {
+                        pcpos.PosStarterPurchase(
+                            amount: amount.ToString(CultureInfo.InvariantCulture),
+                            TraceNo: "",
+                            requestID: "",
+                            merchantRefNo: "",
+                            fixedCurrency: 0,
+                            terminalNo: p.TerminalId,
+                            merchantNo: "",
+                            loyaltyId: null
+                        );
+                    }
+                    catch (Exception ex)
+                    {
+                        tcs.TrySetException(ex);
+                    }
                 })
                 .Start();
         }
@@ -136,8 +146,9 @@ public class SamanKishClient
         var timeoutTask = Task.Delay(TimeSpan.FromSeconds(120), ct);
         var completed = await Task.WhenAny(tcs.Task, timeoutTask);
 
+        // The timeout also ends the task, so the sending thread stops waiting for a swipe.
         if (completed == timeoutTask && !tcs.Task.IsCompleted)
-            throw new TimeoutException("No response from SamanKish PCPOS within timeout.");
+            tcs.TrySetException(new TimeoutException("No response from SamanKish PCPOS within timeout."));
 
         var result = await tcs.Task;
         return result;

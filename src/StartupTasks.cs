@@ -134,18 +134,19 @@ public static class StartupTasks
         var cmdPath = GetWritableStartupPath(preferCommon: true);
         var cmdContent =
             $"@echo off\r\n" +
-            $"\"{browserPath}\" {args}\r\n";
+            $"\"{browserPath}\" {args.Replace("%", "%%")}\r\n"; // cmd reads %...% as a variable; %% keeps a %
 
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(cmdPath)!);
-            File.WriteAllText(cmdPath, cmdContent, Encoding.UTF8);
+            // No byte-order mark: cmd would read it as part of "@echo off".
+            File.WriteAllText(cmdPath, cmdContent, new UTF8Encoding(false));
         }
         catch (UnauthorizedAccessException)
         {
             cmdPath = GetWritableStartupPath(preferCommon: false);
             Directory.CreateDirectory(Path.GetDirectoryName(cmdPath)!);
-            File.WriteAllText(cmdPath, cmdContent, Encoding.UTF8);
+            File.WriteAllText(cmdPath, cmdContent, new UTF8Encoding(false));
         }
     }
 

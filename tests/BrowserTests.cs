@@ -31,6 +31,25 @@ public class BrowserTests(Service service)
     }
 
     [Fact]
+    public async Task Only_the_kiosk_page_may_call_the_bridge_from_a_browser()
+    {
+        await service.Post("/browser/save", new { url = "https://kiosk.example/menu" });
+        using var http = new HttpClient();
+        async Task<string?> AllowedOrigin(string origin)
+        {
+            using var preflight = new HttpRequestMessage(HttpMethod.Options, "http://127.0.0.1:9100/pay")
+            {
+                Headers = { { "Origin", origin }, { "Access-Control-Request-Method", "POST" } }
+            };
+            using var resp = await http.SendAsync(preflight);
+            return resp.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.Single() : null;
+        }
+
+        Assert.Equal("https://kiosk.example", await AllowedOrigin("https://kiosk.example"));
+        Assert.Null(await AllowedOrigin("https://elsewhere.example"));
+    }
+
+    [Fact]
     public async Task Launch_now_runs_the_task()
     {
         await service.Post("/browser/save", new { browser = "Chrome" });

@@ -100,5 +100,13 @@ public class PrintingTests(Service service)
         Assert.DoesNotContain("Card:", cashier);
         Assert.DoesNotContain("\x1D(k", cashier);
         Assert.EndsWith("\x1DV\x00", cashier);
+
+        // A printer that fails after the sale leaves the approval in the answer.
+        await service.Post("/config", new { cashierPrinter = "Nope" });
+        var (status, paid) = await service.Post("/pay", new { amount = 1_500_000, orderId = number + "-2", order = Order(number + "-2") });
+        await UsePrinters();
+        Assert.Equal(200, status);
+        Assert.True(paid!["result"]!["approved"]!.GetValue<bool>());
+        Assert.Null(paid["print"]!["cashierPrinter"]);
     }
 }

@@ -52,6 +52,22 @@ public class RuleTests
         Assert.Contains("99", unknown.Message);
     }
 
+    [Fact]
+    public void Config_store_given_a_bare_file_name_writes_it_in_the_working_folder()
+    {
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Directory.CreateTempSubdirectory("config").FullName;
+        try
+        {
+            new ConfigStore("config.json");
+            Assert.True(File.Exists("config.json"));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+        }
+    }
+
     [Theory]
     [InlineData(0, "صفر")]
     [InlineData(7, "هفت")]

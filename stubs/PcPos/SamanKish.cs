@@ -30,9 +30,12 @@ namespace SSP1126.PcPos.Infrastructure
 
         public void Initialization(ResponseLanguage language, int timeout, AsyncType asyncType) { }
 
-        // The customer swipes a card shortly after the terminal is woken.
-        public void PosStarterPurchaseInit() =>
+        // The terminal first answers the wake-up with an interim RS 04; the customer then swipes a card.
+        public void PosStarterPurchaseInit()
+        {
+            Terminal.Later(100, () => PosResultReceived?.Invoke(new PosResult { ResponseCode = "04" }));
             Terminal.Later(200, () => CardSwiped?.Invoke(new PosResult { CardNumberMask = Terminal.MaskedCard() }));
+        }
 
         public void PosStarterPurchase(string amount, string TraceNo, string requestID, string merchantRefNo,
             int fixedCurrency, string? terminalNo, string merchantNo, string? loyaltyId)
