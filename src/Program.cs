@@ -102,7 +102,6 @@ class Program
         app.UseDefaultFiles();
         app.UseStaticFiles();
 
-
         // Test endpoint
         app.MapGet("/", () => "Hello World!");
         
