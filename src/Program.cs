@@ -218,7 +218,6 @@ class Program
             }
 
             var cfg = store.Config;
-            var storeIdStr = cfg.Activation?.StoreId;
             if (cfg.VoiceCall == null || !cfg.VoiceCall.Enabled)
             {
                 return Results.BadRequest(new { error = "Voice call is disabled. Enable it in config first." });
@@ -796,7 +795,7 @@ class Program
                     custPdf,
                     store.Config.CustomerPrinter!,
                     $"RCP-{order.OrderNumber}-C",
-                    180
+                    Kiosk.Bridge.Receipt.PdfThermalPrinter.DefaultDpi
                 );
             }
 
@@ -806,7 +805,7 @@ class Program
                     cashPdf,
                     store.Config.CashierPrinter!,
                     $"RCP-{order.OrderNumber}-K",
-                    180
+                    Kiosk.Bridge.Receipt.PdfThermalPrinter.DefaultDpi
                 );
             }
 
@@ -954,9 +953,7 @@ class Program
         // Launch browser now (via schtasks)
         app.MapPost("/browser/launch-now", () =>
         {
-            var b       = store.Config.Browser;
-            var exe     = StartupTasks.ResolveBrowserPath(b.Browser);
-            var args    = StartupTasks.BuildBrowserArgs(b);
+            var b = store.Config.Browser;
 
             // Ensure task matches the latest config, then trigger it.
             StartupTasks.ApplyScheduledTask(b);

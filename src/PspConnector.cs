@@ -39,7 +39,7 @@ public static class PspConnector
                     return new SaleResponse { Ok = sepehr.Approved, RsCode = sepehr.RsCode, Rrn = sepehr.Rrn, CardMasked = sepehr.CardMasked, Error = sepehr.Error };
 
                 case "PardakhtNovin":
-                    var novin = await new SepehrClient(config).SaleAsync(amount, orderId);
+                    var novin = await new PardakhtNovinClient(config).SaleAsync(amount, orderId);
                     return new SaleResponse { Ok = novin.Approved, RsCode = novin.RsCode, Rrn = novin.Rrn, CardMasked = novin.CardMasked, Error = novin.Error };
 
                 default:

@@ -101,7 +101,7 @@ public static class StartupTasks
     public static void RemoveScheduledTask()
     {
         // Errors are ignored because the task may not exist yet.
-        RunSchTasks($" /Delete /TN \"KioskApp Browser Launcher\" /F", ignoreErrors: true);
+        RunSchTasks($" /Delete /TN \"{TaskName}\" /F", ignoreErrors: true);
 
         try
         {

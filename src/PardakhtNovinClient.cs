@@ -3,7 +3,7 @@ using Intek.PcPosLibrary;
 
 namespace Kiosk.Bridge;
 
-public class SepehrClient
+public class PardakhtNovinClient
 {
     private readonly DeviceConfig _config;
 
@@ -60,7 +60,7 @@ public class SepehrClient
     /// <summary>
     /// config is not null-checked here; a null config fails only when SaleAsync reads Psp.
     /// </summary>
-    public SepehrClient(DeviceConfig config)
+    public PardakhtNovinClient(DeviceConfig config)
     {
         _config = config;
     }
@@ -70,7 +70,7 @@ public class SepehrClient
     /// amount: مبلغ به ریال
     /// orderId: فعلاً استفاده‌ای ندارد ولی برای سازگاری تابع نگه می‌داریم
     /// </summary>
-    public async Task<SepehrSaleResult> SaleAsync(
+    public async Task<PardakhtNovinSaleResult> SaleAsync(
         long amount,
         string orderId,
         CancellationToken ct = default)
@@ -101,7 +101,7 @@ public class SepehrClient
         if (!string.IsNullOrWhiteSpace(p.TerminalId))
             pcpos.TerminalID = p.TerminalId;
 
-        var tcs = new TaskCompletionSource<SepehrSaleResult>(
+        var tcs = new TaskCompletionSource<PardakhtNovinSaleResult>(
             TaskCreationOptions.RunContinuationsAsynchronously);
 
         void handler(string raw)
@@ -144,7 +144,7 @@ public class SepehrClient
                 var rrn = ExtractField(src, "RN");
                 var maskedPan = ExtractField(src, "PN");
 
-                var result = new SepehrSaleResult
+                var result = new PardakhtNovinSaleResult
                 {
                     Approved = approved,
                     Amount = amount,
@@ -204,7 +204,7 @@ public class SepehrClient
         return res;
     }
 
-    public class SepehrSaleResult
+    public class PardakhtNovinSaleResult
     {
         public bool Approved { get; set; }
         public long Amount { get; set; }
